@@ -1,0 +1,13 @@
+/// <summary>
+/// Sets the WinForms defaults: visual styles, GDI+ text rendering off, and system-level DPI
+/// awareness.
+/// </summary>
+internal static class ApplicationConfiguration
+{
+    public static void Initialize()
+    {
+        System.Windows.Forms.Application.EnableVisualStyles();
+        System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
+        System.Windows.Forms.Application.SetHighDpiMode(System.Windows.Forms.HighDpiMode.SystemAware);
+    }
+}
