@@ -1,6 +1,6 @@
 /// <summary>
-/// Sets the WinForms defaults: visual styles, GDI+ text rendering off, and system-level DPI
-/// awareness.
+/// Sets the WinForms defaults: visual styles and GDI+ text rendering off. System-level DPI
+/// awareness is declared in app.manifest.
 /// </summary>
 internal static class ApplicationConfiguration
 {
@@ -8,6 +8,5 @@ internal static class ApplicationConfiguration
     {
         System.Windows.Forms.Application.EnableVisualStyles();
         System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
-        System.Windows.Forms.Application.SetHighDpiMode(System.Windows.Forms.HighDpiMode.SystemAware);
     }
 }
