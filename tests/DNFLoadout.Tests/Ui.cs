@@ -48,7 +48,9 @@ static class Ui
         File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "config.json"), configJson);
         using var form = new MainForm();
         form.Show();
-        body(form);
+        try { body(form); }
+        // The program ends with its form; here the form's hotkey timer must stop with it.
+        finally { Field<HotkeyManager>(form, "_hotkeys").Dispose(); }
     });
 
     public static void WaitFor(Func<bool> done, int milliseconds = 10000)
