@@ -6,7 +6,7 @@ using System.Text.Json;
 
 var builder = WebApplication.CreateBuilder(args);
 var json = new JsonSerializerOptions(JsonSerializerDefaults.Web) { PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower };
-builder.Services.ConfigureHttpJsonOptions(o => o.SerializerOptions.PropertyNamingPolicy = json.PropertyNamingPolicy);
+builder.Services.ConfigureHttpJsonOptions(o => o.SerializerOptions.PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower);
 var app = builder.Build();
 var token = app.Configuration["AdminToken"] ?? "";
 var cooldown = app.Configuration.GetValue("CooldownSeconds", 0);
