@@ -66,10 +66,10 @@ sealed class MainForm : Form
             buttons.Controls.Add(b);
         }
 
-        // Docked controls are laid out in reverse order of adding: top, buttons and tabs first,
-        // then the list fills the rest above the status bar.
-        Controls.Add(_status);
+        // Docked controls are laid out in reverse order of adding: top, buttons, tabs and the status
+        // bar first, then the list fills the rest above the status bar.
         Controls.Add(_schemes);
+        Controls.Add(_status);
         Controls.Add(_pageTabs);
         Controls.Add(buttons);
         Controls.Add(top);

@@ -17,6 +17,8 @@ public class LocalJobTests
         {
             Assert.Equal("默认页", Tabs(form).TabPages[0].Text);
             Assert.Equal(new[] { "S1  [Alice]  [未设置]  (1 件)" }, Ui.Items(form));
+            // The list ends above the status bar, not behind it.
+            Assert.True(Ui.Field<ListBox>(form, "_schemes").Bottom <= Ui.Field<Label>(form, "_status").Top);
             Ui.Click(form, "保存配置");
             Assert.Equal("配置已保存。", Ui.Status(form));
         });
