@@ -95,7 +95,9 @@ internal sealed class ConfigStore
         }
         catch
         {
-            // ignore unreadable configs
+            // 读不了的配置先另存为 config.json.bad，再用空配置启动，免得之后的保存把方案覆盖掉；
+            // 连复制也失败时不启动，原文件不动。
+            File.Copy(PathFile, PathFile + ".bad", true);
         }
 
         var fresh = new Config();

@@ -31,6 +31,15 @@ public class LocalJobTests
     }
 
     [Fact]
+    public void UnreadableConfigIsKeptAsideBeforeAFreshOneIsSavedOverIt()
+    {
+        var path = Path.Combine(AppContext.BaseDirectory, "config.json");
+        File.Delete(path + ".bad");
+        Ui.WithForm(OnePage.TrimEnd('}'), form => Ui.Click(form, "保存配置"));
+        Assert.Equal(OnePage.TrimEnd('}'), File.ReadAllText(path + ".bad"));
+    }
+
+    [Fact]
     public void PagesAreAddedRenamedSwitchedAndDeletedButNotTheLast()
     {
         Ui.WithForm(OnePage, form =>
