@@ -6,7 +6,7 @@ using System.Text.Json.Serialization;
 internal sealed class ConfigStore
 {
     // 程序目录下已有 config.json 时优先使用，否则放在用户 AppData 下。
-    private static string PathFile
+    private static string FilePath
     {
         get
         {
@@ -28,7 +28,7 @@ internal sealed class ConfigStore
     {
         try
         {
-            var path = PathFile;
+            var path = FilePath;
             if (File.Exists(path))
             {
                 var config = JsonSerializer.Deserialize<Config>(File.ReadAllText(path)) ?? new Config();
@@ -40,7 +40,7 @@ internal sealed class ConfigStore
         {
             // 读不了的配置先另存为 config.json.bad，再用空配置启动，免得之后的保存把方案覆盖掉；
             // 连复制也失败时不启动，原文件不动。
-            File.Copy(PathFile, PathFile + ".bad", true);
+            File.Copy(FilePath, FilePath + ".bad", true);
         }
 
         var fresh = new Config();
@@ -51,9 +51,9 @@ internal sealed class ConfigStore
     public static void Save(Config config)
     {
         config.Normalize();
-        Directory.CreateDirectory(Path.GetDirectoryName(PathFile)!);
+        Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
         File.WriteAllText(
-            PathFile,
+            FilePath,
             JsonSerializer.Serialize(
                 config,
                 new JsonSerializerOptions

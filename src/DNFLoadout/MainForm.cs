@@ -177,11 +177,11 @@ sealed class MainForm : Form
 
     void AddScheme()
     {
-        using var namedDialog = new TextPrompt("新增方案", "方案名称", $"方案{_config.CurrentPage.Schemes.Count + 1}");
-        if (namedDialog.ShowDialog(this) != DialogResult.OK || namedDialog.Value.Length == 0) return;
+        using var nameDialog = new TextPrompt("新增方案", "方案名称", $"方案{_config.CurrentPage.Schemes.Count + 1}");
+        if (nameDialog.ShowDialog(this) != DialogResult.OK || nameDialog.Value.Length == 0) return;
         using var characterDialog = new TextPrompt("绑定角色", "角色游戏内名称");
         if (characterDialog.ShowDialog(this) != DialogResult.OK || characterDialog.Value.Length == 0) return;
-        var scheme = new Scheme { Name = namedDialog.Value, CharacterName = characterDialog.Value };
+        var scheme = new Scheme { Name = nameDialog.Value, CharacterName = characterDialog.Value };
         _config.CurrentPage.Schemes.Add(scheme);
         RefreshList();
         _schemes.SelectedIndex = _config.CurrentPage.Schemes.Count - 1;
