@@ -1,5 +1,4 @@
 using System.Drawing;
-using System.Net.Http.Json;
 using System.Threading.Tasks;
 
 namespace DNFLoadout;
