@@ -12,7 +12,7 @@ sealed class HotkeyManager : IDisposable
     /// Bit layout stored in Scheme.Modifiers and config; changing it changes what saved hotkeys
     /// mean.
     /// </summary>
-    const int AltBit = 1, CtrlBit = 2, ShiftBit = 4;
+    internal const int AltBit = 1, CtrlBit = 2, ShiftBit = 4;
     Config _config;
     readonly System.Windows.Forms.Timer _timer;
     readonly HashSet<int> _down = new();           // vkCode|modifiers of keys currently held (trigger once per press)
@@ -41,9 +41,9 @@ sealed class HotkeyManager : IDisposable
     /// focus.
     /// </summary>
     static bool Down(int vk) => (GetAsyncKeyState(vk) & 0x8000) != 0;
-    static bool ModCtrl => Down(0x11);  // VK_CONTROL
-    static bool ModAlt => Down(0x12);   // VK_MENU
-    static bool ModShift => Down(0x10); // VK_SHIFT
+    static bool ModCtrl => Down((int)System.Windows.Forms.Keys.ControlKey);
+    static bool ModAlt => Down((int)System.Windows.Forms.Keys.Menu);
+    static bool ModShift => Down((int)System.Windows.Forms.Keys.ShiftKey);
 
     void Poll()
     {

@@ -30,17 +30,17 @@ internal sealed class Scheme
         }
 
         var parts = new List<string>();
-        if ((modifiers & 0x2) != 0) // MOD_CONTROL
+        if ((modifiers & HotkeyManager.CtrlBit) != 0)
         {
             parts.Add("Ctrl");
         }
 
-        if ((modifiers & 0x1) != 0) // MOD_ALT
+        if ((modifiers & HotkeyManager.AltBit) != 0)
         {
             parts.Add("Alt");
         }
 
-        if ((modifiers & 0x4) != 0) // MOD_SHIFT
+        if ((modifiers & HotkeyManager.ShiftBit) != 0)
         {
             parts.Add("Shift");
         }
